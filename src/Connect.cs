@@ -32,6 +32,53 @@ namespace ExcelAddIn_Visio
         {
         }
 
+        /// <summary>
+        /// Excel hands over its Application here. The workbook events stay hooked for the whole
+        /// session; their handlers check myRecordingStarted themselves.
+        /// </summary>
+        public void OnConnection(object application, Extensibility.ext_ConnectMode connectMode, object addInInst, ref Array custom)
+        {
+            applicationObject = (Excel.Application)application;
+            addInInstance = addInInst;
+            cellTracker = new CellTracker(applicationObject, this);
+            applicationObject.WorkbookActivate += new Excel.AppEvents_WorkbookActivateEventHandler(applicationObject_WorkbookActivate);
+            applicationObject.WorkbookBeforeClose += new Excel.AppEvents_WorkbookBeforeCloseEventHandler(applicationObject_WorkbookBeforeClose);
+        }
+
+        public void OnStartupComplete(ref Array custom)
+        {
+        }
+
+        /// <summary>
+        /// The sheet events are hooked only while recording, since their handlers do not check
+        /// myRecordingStarted.
+        /// </summary>
+        public void record_ButtonEvent(IRibbonControl control)
+        {
+            myRecordingStarted = true;
+            applicationObject.SheetSelectionChange += new Excel.AppEvents_SheetSelectionChangeEventHandler(applicationObject_SheetSelectionChange);
+            applicationObject.SheetActivate += new Excel.AppEvents_SheetActivateEventHandler(applicationObject_SheetActivate);
+            applicationObject.SheetChange += new Excel.AppEvents_SheetChangeEventHandler(applicationObject_SheetChange);
+            cellTracker.reinitialize();
+            myPreviousRg = applicationObject.ActiveWindow.RangeSelection;
+            myPreviousFile = applicationObject.ActiveWorkbook;
+            myPreviousSheet = applicationObject.ActiveSheet;
+            checkActivation();
+            myRibbon.Invalidate();
+        }
+
+        /// <summary>
+        /// Safe to run twice in a row: removing a handler that is not hooked does nothing.
+        /// </summary>
+        private void stopRecord()
+        {
+            myRecordingStarted = false;
+            applicationObject.SheetSelectionChange -= new Excel.AppEvents_SheetSelectionChangeEventHandler(applicationObject_SheetSelectionChange);
+            applicationObject.SheetActivate -= new Excel.AppEvents_SheetActivateEventHandler(applicationObject_SheetActivate);
+            applicationObject.SheetChange -= new Excel.AppEvents_SheetChangeEventHandler(applicationObject_SheetChange);
+            myRibbon.Invalidate();
+        }
+
         public void OnDisconnection(Extensibility.ext_DisconnectMode disconnectMode, ref Array custom)
         {
         }

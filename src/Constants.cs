@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
-using Microsoft.VisualStudio.Tools.Applications.Runtime;
-using Microsoft.VisualStudio.Tools.Applications.Hosting;
 using System.Drawing;
 
 namespace ExcelAddIn_Visio

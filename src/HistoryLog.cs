@@ -165,7 +165,7 @@ namespace ExcelAddIn_Visio
             
 
         }//end showLog
-        public void RecordAction(Excel.Range range, string wkbk, Excel.Worksheet wksht, string evt)
+        public void RecordAction(Object source, Excel.Range range, string wkbk, Excel.Worksheet wksht, string evt)
         {
             
             try
@@ -290,7 +290,7 @@ namespace ExcelAddIn_Visio
 
         }//RecordAction with string evt
 
-        public void RecordAction(String range, String wkbk, Excel.Worksheet wksht, String evt, Object curVal, Object oldVal)
+        public void RecordAction(Object source, String range, String wkbk, Excel.Worksheet wksht, String evt, Object curVal, Object oldVal)
         {
             try
             {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using Excel = Microsoft.Office.Interop.Excel;
-using ChangeTrackerNew;
 
 namespace ExcelAddIn_Visio
 {

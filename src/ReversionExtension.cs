@@ -1,8 +1,6 @@
 #region Using Directives
 
 using System;
-using Microsoft.Office.Tools.Ribbon;
-using Outlook = Microsoft.Office.Interop.Outlook;
 using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
 using System.Windows.Forms;
