@@ -128,9 +128,8 @@ namespace ExcelAddIn_Visio
             {
                 watch.Stop();
                 TimeSpan s = watch.Elapsed;
-                // Milliseconds are divided by 10, so this shows hundredths despite the label;
-                // whole minutes are dropped.
-                string title = string.Format("{0}" + "Time Elapsed: {1} seconds, and {2} milliseconds.", additional, s.Seconds, s.Milliseconds / 10);
+                // Whole seconds, minutes included, then the remaining milliseconds.
+                string title = string.Format("{0}" + "Time Elapsed: {1} seconds, and {2} milliseconds.", additional, (int)s.TotalSeconds, s.Milliseconds);
                 applicationObject.StatusBar += title;
             }
         }

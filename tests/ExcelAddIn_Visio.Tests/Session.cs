@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
@@ -73,10 +74,34 @@ namespace ExcelAddIn_Visio.Tests
             get { lock (answers) return dialogs.ToList(); }
         }
 
-        /// <summary>The cells of the shown sheet as "A1 text" lines.</summary>
-        public List<string> Cells(string sheet = "")
+        /// <summary>What show prints for a sheet: its cells by address ("B2" to "42 [fill Yellow]"), and its other lines.</summary>
+        public Dictionary<string, string> Sheet(string sheet = "")
         {
-            return Run("show " + sheet).Split('\n').Skip(1).Select(l => l.Trim()).Where(l => l != "").ToList();
+            var cells = new Dictionary<string, string>();
+            foreach (string line in Run("show " + sheet).Split('\n').Skip(1).Select(l => l.TrimStart().TrimEnd('\r')).Where(l => l != ""))
+            {
+                string[] parts = line.Split(new[] { ' ' }, 2);
+                cells[Regex.IsMatch(parts[0], "^[A-Z]+[0-9]+$") ? parts[0] : line] = parts.Length > 1 ? parts[1] : "";
+            }
+            return cells;
+        }
+
+        /// <summary>The entries of a log sheet from row 3 on, each "Task|Type|Location|New|Old" (columns A, F, E, I, J).</summary>
+        public List<string> Entries(string sheet)
+        {
+            var cells = Sheet(sheet);
+            Func<string, string> at = a => cells.TryGetValue(a, out string v) ? v.Trim() : "";
+            var entries = new List<string>();
+            for (int row = 3; at("F" + row) != ""; row++)
+                entries.Add(string.Join("|", new[] { "A", "F", "E", "I", "J" }.Select(c => at(c + row))));
+            return entries;
+        }
+
+        /// <summary>Stops recording, shows the log and returns its entries.</summary>
+        public List<string> Log()
+        {
+            Run("click stopButton", "click showLogButton");
+            return Entries(Host.App.ActiveSheet.Name);
         }
 
         private static void AnswerDialogs()
@@ -112,7 +137,7 @@ namespace ExcelAddIn_Visio.Tests
             string reply = null;
             lock (answers)
             {
-                dialogs.Add(form.Text + ": " + message);
+                dialogs.Add(form.Text + ": " + message + (box != null ? " [" + box.Text + "]" : ""));
                 if ((box != null || buttons.Count > 1) && answers.Count > 0)
                     reply = answers.Dequeue();
             }
