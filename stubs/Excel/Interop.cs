@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Dynamic;
 using System.Globalization;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Text.RegularExpressions;
 using Microsoft.Office.Core;
 
@@ -527,13 +526,19 @@ namespace Microsoft.Office.Interop.Excel
     }
 
     /// <summary>
-    /// What Range.Value gives: it reads as the value itself (compared, converted), and indexed as
-    /// Value[XlRangeValueDataType] it gives the value as well.
+    /// What Range.Value gives: compared with == or != and converted it acts as the value itself, and
+    /// indexed as Value[XlRangeValueDataType] it gives the value as well.
     /// </summary>
-    internal class CellValue : DynamicObject
+    public class CellValue : DynamicObject
     {
         private readonly object value;
-        public CellValue(object value) { this.value = value; }
+        internal CellValue(object value) { this.value = value; }
+
+        public static bool operator ==(CellValue a, object b) => Equals(a.value, b is CellValue c ? c.value : b);
+        public static bool operator !=(CellValue a, object b) => !(a == b);
+        public override bool Equals(object obj) => this == obj;
+        public override int GetHashCode() => value == null ? 0 : value.GetHashCode();
+        public override string ToString() => Convert.ToString(value);
 
         public override bool TryGetIndex(GetIndexBinder binder, object[] indexes, out object result)
         {
@@ -546,15 +551,6 @@ namespace Microsoft.Office.Interop.Excel
             result = value;
             return value == null ? !binder.Type.IsValueType : binder.Type.IsInstanceOfType(value);
         }
-
-        public override bool TryBinaryOperation(BinaryOperationBinder binder, object arg, out object result)
-        {
-            result = binder.Operation == ExpressionType.Equal ? Equals(value, arg)
-                : binder.Operation == ExpressionType.NotEqual ? (object)!Equals(value, arg) : null;
-            return result != null;
-        }
-
-        public override string ToString() => Convert.ToString(value);
     }
 
     public class Interior
