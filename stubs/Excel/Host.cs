@@ -52,8 +52,17 @@ namespace Microsoft.Office.Interop.Excel
         {
             string line;
             while ((line = input.ReadLine()) != null)
-                if (!Execute(line))
-                    return;
+            {
+                try
+                {
+                    if (!Execute(line))
+                        return;
+                }
+                catch (Exception e)
+                {
+                    Print(e);
+                }
+            }
             Execute("quit");
         }
 
