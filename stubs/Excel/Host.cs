@@ -253,10 +253,16 @@ namespace Microsoft.Office.Interop.Excel
 
         private XElement Control(string id) => ribbon.Descendants().First(e => (string)e.Attribute("id") == id);
 
-        private bool Enabled(XElement control)
+        /// <summary>What getEnabled says; a control without it is always enabled.</summary>
+        private bool IsEnabled(XElement control)
         {
             string getEnabled = (string)control.Attribute("getEnabled");
-            if (getEnabled == null || true.Equals(Call(getEnabled, new RibbonControl((string)control.Attribute("id")))))
+            return getEnabled == null || true.Equals(Call(getEnabled, new RibbonControl((string)control.Attribute("id"))));
+        }
+
+        private bool Enabled(XElement control)
+        {
+            if (IsEnabled(control))
                 return true;
             output.WriteLine("refused: " + (string)control.Attribute("id") + " is disabled");
             return false;
@@ -271,9 +277,7 @@ namespace Microsoft.Office.Interop.Excel
         private string Describe(XElement control)
         {
             string id = (string)control.Attribute("id");
-            string getEnabled = (string)control.Attribute("getEnabled");
-            bool enabled = getEnabled == null || true.Equals(Call(getEnabled, new RibbonControl(id)));
-            string text = id + ": " + (enabled ? "enabled" : "disabled");
+            string text = id + ": " + (IsEnabled(control) ? "enabled" : "disabled");
             if (control.Name.LocalName == "toggleButton")
                 text += Pressed(control) ? ", pressed" : ", not pressed";
             if (control.Name.LocalName == "editBox")
