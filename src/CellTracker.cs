@@ -88,7 +88,7 @@ namespace ExcelAddIn_Visio
         /// Counts cells from A1 to the far corner of the used range, including any empty leading
         /// rows and columns.
         /// </summary>
-        private int getRangeSize()
+        private long getRangeSize()
         {
             Excel.Worksheet sheet = applicationObject.ActiveSheet;
             Excel.Range rng = sheet.Range["A1", System.Type.Missing];
@@ -96,7 +96,8 @@ namespace ExcelAddIn_Visio
             // range below span A1 to D9.
             string s = sheet.UsedRange.Address[false, false, Excel.XlReferenceStyle.xlA1, System.Type.Missing, System.Type.Missing];
             rng = sheet.Range["A1", s];
-            return rng.Count;
+            // CountLarge, since Count overflows past an int's range of cells.
+            return Convert.ToInt64(rng.CountLarge);
         }
 
         private void dataPopulator(Excel.Worksheet sheet)
@@ -193,8 +194,8 @@ namespace ExcelAddIn_Visio
             const int MAX_COL = 1048576;
             const int MAX_ROW = 16384;
             // A whole column selected as target signals column insert or delete; the new
-            // snapshot's width tells which.
-            if (Target.Count == MAX_COL && Target.Columns.Count == 1)
+            // snapshot's width tells which. CountLarge, since Count overflows for the whole sheet.
+            if (Target.CountLarge == MAX_COL && Target.Columns.Count == 1)
             {
                 object[,] tmp = getSheetValues(node, sheet);
                 if (tmp != null && node.sheetValues != null)
@@ -203,37 +204,45 @@ namespace ExcelAddIn_Visio
                     // other widths fall through to cell handling.
                     if (tmp.GetUpperBound(1) == (node.sheetValues.GetUpperBound(1) + 1))
                     {
-                        historyLog.RecordAction("SheetColumnInsert", Target.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, applicationObject.ActiveSheet, "SheetColumnInsert", "N/A", "N/A");
+                        historyLog.RecordAction("SheetColumnInsert", Target.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, sheet, "SheetColumnInsert", "N/A", "N/A");
                         node.sheetValues = tmp;
                         return;
                     }
                     else if (tmp.GetUpperBound(1) == (node.sheetValues.GetUpperBound(1) - 1))
                     {
-                        historyLog.RecordAction("SheetColumnDelete", Target.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, applicationObject.ActiveSheet, "SheetColumnDelete", "N/A", "N/A");
+                        historyLog.RecordAction("SheetColumnDelete", Target.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, sheet, "SheetColumnDelete", "N/A", "N/A");
                         node.sheetValues = tmp;
                         return;
                     }
                 }
             }
-            else if (Target.Count == MAX_ROW && Target.Rows.Count == 1)
+            else if (Target.CountLarge == MAX_ROW && Target.Rows.Count == 1)
             {
                 object[,] tmp = getSheetValues(node, sheet);
                 if (tmp != null && node.sheetValues != null)
                 {
                     if (tmp.GetUpperBound(0) == (node.sheetValues.GetUpperBound(0) + 1))
                     {
-                        historyLog.RecordAction("SheetRowInsert", Target.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, applicationObject.ActiveSheet, "SheetRowInsert", "N/A", "N/A");
+                        historyLog.RecordAction("SheetRowInsert", Target.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, sheet, "SheetRowInsert", "N/A", "N/A");
                         node.sheetValues = tmp;
                         return;
                     }
                     else if (tmp.GetUpperBound(0) == (node.sheetValues.GetUpperBound(0) - 1))
                     {
-                        historyLog.RecordAction("SheetRowDelete", Target.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, applicationObject.ActiveSheet, "SheetRowDelete", "N/A", "N/A");
+                        historyLog.RecordAction("SheetRowDelete", Target.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, sheet, "SheetRowDelete", "N/A", "N/A");
                         node.sheetValues = tmp;
                         return;
                     }
                 }
             }
+            // Cells past both the snapshot and the used range are blank before and after, so a target
+            // such as the whole sheet is cut down to the part that can have changed.
+            Excel.Range used = sheet.UsedRange;
+            int lastRow = Math.Max(used.Row + used.Rows.Count - 1, node.sheetValues == null ? 1 : node.sheetValues.GetUpperBound(0));
+            int lastColumn = Math.Max(used.Column + used.Columns.Count - 1, node.sheetValues == null ? 1 : node.sheetValues.GetUpperBound(1));
+            Target = applicationObject.Intersect(Target, sheet.Range["A1", sheet.Cells[lastRow, lastColumn]]);
+            if (Target == null)
+                return;
             // One-cell sheet where the edit hits that very cell: compare against the single stored
             // value.
             if (node.singleValueRange == true && Target.Count == 1 && Target.Address[System.Reflection.Missing.Value, System.Reflection.Missing.Value, Excel.XlReferenceStyle.xlA1, System.Reflection.Missing.Value, System.Reflection.Missing.Value].ToString().Equals(node.sheetRange.Address[System.Reflection.Missing.Value, System.Reflection.Missing.Value, Excel.XlReferenceStyle.xlA1, System.Reflection.Missing.Value, System.Reflection.Missing.Value].ToString()) && node.sheetValues != null)
@@ -275,10 +284,10 @@ namespace ExcelAddIn_Visio
                         // that array's upper bounds.
                         WithinOld = node.sheetValues != null && (rng.Column <= node.sheetValues.GetUpperBound(1) && rng.Row <= node.sheetValues.GetUpperBound(0));
                         WithinNew = (rng.Column <= tmp.GetUpperBound(1) && rng.Row <= tmp.GetUpperBound(0));
-                        // Stops at the first cell outside both snapshots; later cells of the
-                        // target are not examined.
+                        // A cell outside both snapshots is blank in both, so it is passed over and
+                        // the later cells of the target are still examined.
                         if (!WithinOld && !WithinNew)
-                            break;
+                            continue;
                         else if (rng != null)
                             cellChange_NewRange(node, sheet, tmp, rng, "CellChange", WithinNew, WithinOld);
                     }
@@ -362,8 +371,8 @@ namespace ExcelAddIn_Visio
         {
             // Handles one cell only; callers pass cells enumerated from the target one by one.
             if (rng.Count > 1) return;
-            // Compares the formula text, so a formula whose result changes but whose text is the
-            // same is not logged.
+            // The formula text is logged, but the snapshot holds values, so the cell's value is what
+            // is compared with it and kept in it.
             string newValue = rng.Formula.ToString();
             if (newValue.Contains("="))
                 newValue = "'" + rng.Formula.ToString();
@@ -371,11 +380,12 @@ namespace ExcelAddIn_Visio
             if (isWithinRange(rng, node))
                 if (node.sheetValues[rng.Row, rng.Column] != null)
                     oldValue = node.sheetValues[rng.Row, rng.Column].ToString();
-            if (newValue.Equals(oldValue))
+            object value = rng.Value[Excel.XlRangeValueDataType.xlRangeValueDefault];
+            if (Convert.ToString(value).Equals(oldValue))
                 return;
             // Snapshot takes the new value before logging so later edits to this cell compare
             // against it.
-            node.sheetValues[rng.Row, rng.Column] = newValue;
+            node.sheetValues[rng.Row, rng.Column] = value;
             historyLog.RecordAction("CellChange", rng.Address[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing], sheet.Parent.Name, sheet, changeType, newValue, oldValue);
         }
         #endregion

@@ -169,7 +169,7 @@ namespace ExcelAddIn_Visio
         {
             
             myPreviousRg = Target;
-            if (Target.Cells.Count == 1)
+            if (Target.Cells.CountLarge == 1)
             {
                 // The formula, not the displayed value, is kept as the old value for the next
                 // SheetChange. A multi-cell selection stores "", so edits across a range log an
@@ -219,18 +219,30 @@ namespace ExcelAddIn_Visio
                 }
                 else
                 {
-                    // A leading "=" is stripped before logging. For example, "=A1+B1" is recorded
-                    // as "A1+B1", while a plain constant such as "42" is recorded unchanged.
-                    if (Target.Formula.StartsWith("="))
+                    // A paste or fill changes several cells at once: each filled cell of it within the
+                    // used range is logged on its own. Its blank cells are left out, since the
+                    // previous value of a several-cell selection is "" as well.
+                    Excel.Range changed = Target.Cells.CountLarge == 1 ? Target : applicationObject.Intersect(Target, ((Excel.Worksheet)Sh).UsedRange);
+                    if (changed != null)
                     {
-                        String value = Target.Formula.Remove(0, 1).ToString();
-                        cellTracker.historyLog.RecordAction(cellTracker.historyLog, Target.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1), 
-                            bookName , applicationObject.ActiveSheet, "CellChange", value, myPreviousValue);
-                    }
-                    else
-                    {
-                        cellTracker.historyLog.RecordAction(cellTracker.historyLog, Target.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1), 
-                            bookName, applicationObject.ActiveSheet, "CellChange", Target.Formula, myPreviousValue);
+                        foreach (Excel.Range cell in changed.Cells)
+                        {
+                            if (changed != Target && cell.Formula == "")
+                                continue;
+                            // A leading "=" is stripped before logging. For example, "=A1+B1" is recorded
+                            // as "A1+B1", while a plain constant such as "42" is recorded unchanged.
+                            if (cell.Formula.StartsWith("="))
+                            {
+                                String value = cell.Formula.Remove(0, 1).ToString();
+                                cellTracker.historyLog.RecordAction(cellTracker.historyLog, cell.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1), 
+                                    bookName , applicationObject.ActiveSheet, "CellChange", value, myPreviousValue);
+                            }
+                            else
+                            {
+                                cellTracker.historyLog.RecordAction(cellTracker.historyLog, cell.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1), 
+                                    bookName, applicationObject.ActiveSheet, "CellChange", cell.Formula, myPreviousValue);
+                            }
+                        }
                     }
                 }
             }
@@ -412,7 +424,6 @@ namespace ExcelAddIn_Visio
                 {
                     case "CellsInsertSmart":
                         insertOrDeleteRowOrColumn = true;
-                        GeneralUtilities.Alert("case CellsInsertDialog");
                         cellTracker.historyLog.RecordAction(cellTracker.historyLog, sel,bookName, applicationObject.ActiveSheet, control.Id);
 
                         
@@ -488,7 +499,10 @@ namespace ExcelAddIn_Visio
                         {
                             cellTracker.reinitialize();
                         }
-                        applicationObject.StatusBar = "Enabled Range Detection.";
+                        // The tracker turns itself off again for a range too large to track, and
+                        // then says so in the status bar itself.
+                        if (cellTracker.isEnabled())
+                            applicationObject.StatusBar = "Enabled Range Detection.";
                         isPressed = true;
                     }
                     break;

@@ -22,10 +22,8 @@ namespace ExcelAddIn_Visio
             Excel.Worksheet historyWorksheet = null;
             try
             {
-                // An empty version string gets past this check and gives cell addresses made of
-                // the row number alone; an exception from that is swallowed below, so nothing is
-                // marked.
-                if (currentVersion == null)
+                // An empty version string would give cell addresses made of the row number alone.
+                if (currentVersion == null || currentVersion.CompareTo("") == 0)
                 {
                     GeneralUtilities.Alert("Please enter a version column");
                     return;
@@ -62,8 +60,9 @@ namespace ExcelAddIn_Visio
                 }
 
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                GeneralUtilities.Alert("Unable to Check Dependency. \n " + e.Message);
             }
 
         }

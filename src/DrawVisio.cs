@@ -47,7 +47,6 @@ namespace ExcelAddIn_Visio
             // Page width is split evenly across the top-level boxes, plus one unit. For example, a
             // width of 8.5 with 2 top-level boxes gives 8.5 / 2 + 1 = 5.25.
             double xPosition = (visioPage.PageSheet.CellsU["PageWidth"].ResultIU / (parentBoxes2.Count)) +1;
-            MessageBox.Show(xPosition.ToString());
 
             Console.WriteLine("xPosition");
             string xPosition2 = xPosition.ToString();
@@ -68,6 +67,7 @@ namespace ExcelAddIn_Visio
             visioPage.Layout();
 
             string fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Sample1.vsd";
+            visioDoc.SaveAs(fileName);
 
             if (s1 != null)
             {
@@ -209,8 +209,8 @@ namespace ExcelAddIn_Visio
         public void GenerateDiagramStencil()
         {
             Application visioApp = (Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("00021A20-0000-0000-C000-000000000046")));
-            //Used page
-            Page visioPage = visioApp.Documents[0].Pages.Add();
+            //Used page, in a new drawing: a new Visio instance has no document yet
+            Page visioPage = visioApp.Documents.Add("").Pages.Add();
 
             try
             {
@@ -265,6 +265,12 @@ namespace ExcelAddIn_Visio
                 Debug.WriteLine(ex.Message);
                 // A bare throw rethrows with the original stack trace after the message is logged.
                 throw;
+            }
+            finally
+            {
+                // The instance was never made visible, so it is quit whether or not the drawing
+                // was made.
+                visioApp.Quit();
             }
 
 

@@ -161,6 +161,7 @@ namespace ExcelAddIn_Visio
             }
             catch (Exception e)
             {
+                GeneralUtilities.Alert("Unable to show the history log. \n " + e.Message);
             }
             
 
@@ -528,10 +529,14 @@ namespace ExcelAddIn_Visio
 
                     num = worksheetNm.Substring(worksheetName.Length, numOfChars);
 
-                    if (GeneralUtilities.IsNumeric(num))
+                    if (GeneralUtilities.IsNumeric(num) && matchingNumberWorksheet.ContainsKey(int.Parse(num)))
                     {
-                        // Hashtable.Add throws on a duplicate key, so two sheets that parse to the
-                        // same number stop the method with an exception.
+                        // A copy of a log, such as "History Log1| (2)", has the number of the log
+                        // before it in the tab bar, so it is left out like the other sheets below.
+                        GeneralUtilities.Alert("Unable to merge this worksheet \n because another log has its number: " + worksheetNm);
+                    }
+                    else if (GeneralUtilities.IsNumeric(num))
+                    {
                         matchingNumberWorksheet.Add(int.Parse(num), worksheetNm);
 
                         if (highestNumber < int.Parse(num))
@@ -849,9 +854,10 @@ namespace ExcelAddIn_Visio
                     if (fValue.CompareTo(aValue) != 0)
                     {
                         endVal = (rowNum - 1).ToString();
-                        // At row 3 no run is open yet, and a run of a single row has nothing to
-                        // group below its header row.
-                        if (!rowNum.ToString().Equals(startVal) && rowNum != 3)
+                        // Until the first task change no run is open yet (rows before any
+                        // annotation hold a single space, like aValue), and a run of a single row
+                        // has nothing to group below its header row.
+                        if (!rowNum.ToString().Equals(startVal) && !startVal.Equals(" "))
                         {
                             wRange = histSheet.get_Range("A" + startVal, "A" + endVal);
                             wRange.Rows.Group(Type.Missing, Type.Missing, Type.Missing, Type.Missing);
@@ -872,8 +878,8 @@ namespace ExcelAddIn_Visio
                 }//end while cell values not empty
 
                 // This closes the last run after the loop, which exits at the first row without a
-                // timestamp.
-                if (!rowNum.ToString().Equals(startVal))
+                // timestamp; a log without any task change has no run to close.
+                if (!rowNum.ToString().Equals(startVal) && !startVal.Equals(" "))
                 {
                     endVal = (rowNum - 1).ToString();
                     wRange = histSheet.get_Range("A" + startVal, "A" + endVal);

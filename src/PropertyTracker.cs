@@ -62,13 +62,13 @@ namespace ExcelAddIn_Visio
 
                     afterProperties.Location = rangeAfter.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
 
-                    // A null NumberFormatLocal is replaced with the same text the comparison uses
-                    // for "General", so a null value is stored as that label rather than compared
-                    // as null.
+                    // A null NumberFormatLocal (cells with differing formats) is stored as the same
+                    // text the comparison uses for "General", rather than compared as null; the
+                    // cells keep their own formats.
                     if (rangeAfter.NumberFormatLocal == null)
-                        rangeAfter.NumberFormatLocal = "General (default) Style";
-
-                    afterProperties.NumberFormatLocal = (string)rangeAfter.NumberFormatLocal;
+                        afterProperties.NumberFormatLocal = "General (default) Style";
+                    else
+                        afterProperties.NumberFormatLocal = (string)rangeAfter.NumberFormatLocal;
 
                     _ChangeEntry = null;
                     // Number format is checked before alignment, so when both changed the list
@@ -96,9 +96,9 @@ namespace ExcelAddIn_Visio
                 this.beforeProperties.Location = Target.get_Address(Type.Missing, Type.Missing, XlReferenceStyle.xlA1, Type.Missing, Type.Missing);
 
                 if (Target.NumberFormatLocal == null)
-                    Target.NumberFormatLocal = "General (default) Style";
-
-                this.beforeProperties.NumberFormatLocal = (string)Target.NumberFormatLocal;
+                    this.beforeProperties.NumberFormatLocal = "General (default) Style";
+                else
+                    this.beforeProperties.NumberFormatLocal = (string)Target.NumberFormatLocal;
             }
             return allChanges;
         }

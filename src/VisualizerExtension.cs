@@ -102,7 +102,8 @@ namespace ExcelAddIn_Visio{
                 long lastRow = WorksheetUtilities.getLastRow(newWorksheetPie, 1, 1);                
                 result += chartPie.createPieChart(app, newWorksheetPie, lastRow);
 
-            }catch (Exception){
+            }catch (Exception e){
+                GeneralUtilities.Alert("Unable to create charts. \n " + e.Message);
             }        
                 
         }
@@ -169,9 +170,8 @@ namespace ExcelAddIn_Visio{
 
                             }
 
-                            // The next group's first row is taken as i + 1, one below the row
-                            // holding the new label.
-                            prevRow = (i + 1).ToString();
+                            // The next group's first row is the row holding the new label.
+                            prevRow = i.ToString();
                             cmpStr = cmpStr_;
                         }
                     }

@@ -52,9 +52,8 @@ namespace ExcelAddIn_Visio
             //Find the Last used Cell in the Worksheet
             Excel.Range lastCell = null;
             Excel.Range UsedRange = wksht.UsedRange;
-            // UsedRange.Rows.Count is taken as a row number, which matches only when the used
-            // range starts at row 1.
-            lastRow = UsedRange.Rows.Count;
+            // The used range's last row, which is its row count only when it starts at row 1.
+            lastRow = UsedRange.Row + UsedRange.Rows.Count - 1;
             lastCell = wksht.Cells[lastRow, colToCheck];
             // Walks upward while the checked cell is empty, stopping at startingRow even if that
             // cell is empty too.
@@ -151,9 +150,8 @@ namespace ExcelAddIn_Visio
             //Find the Last used Cell in the Worksheet
             Excel.Range lastCell = null;
             Excel.Range UsedRange = wksht.UsedRange;
-            // As with rows, the column count equals the last column only when the used range
-            // starts at column A.
-            lastCol = UsedRange.Columns.Count;
+            // As with rows, the used range's last column, not its column count.
+            lastCol = UsedRange.Column + UsedRange.Columns.Count - 1;
             lastCell = wksht.Cells[rowToCheck, lastCol];
             while (lastCell.Value == null && lastCol > startingCol)
             {

@@ -57,6 +57,13 @@ namespace Microsoft.Office.Interop.Excel
             return sheet.get_Range(Cell1, Cell2);
         }
 
+        /// <summary>The cells both ranges hold; null when they share none.</summary>
+        public Range Intersect(Range Arg1, Range Arg2)
+        {
+            int r1 = Math.Max(Arg1.r1, Arg2.r1), c1 = Math.Max(Arg1.c1, Arg2.c1), r2 = Math.Min(Arg1.r2, Arg2.r2), c2 = Math.Min(Arg1.c2, Arg2.c2);
+            return Arg1.sheet != Arg2.sheet || r1 > r2 || c1 > c2 ? null : new Range(Arg1.sheet, r1, c1, r2, c2);
+        }
+
         public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
         public event AppEvents_WorkbookBeforeCloseEventHandler WorkbookBeforeClose;
         public event AppEvents_SheetSelectionChangeEventHandler SheetSelectionChange;
@@ -336,7 +343,9 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Parent => sheet;
         public int Row => r1;
         public int Column => c1;
-        public int Count => view == 1 ? r2 - r1 + 1 : view == 2 ? c2 - c1 + 1 : (r2 - r1 + 1) * (c2 - c1 + 1);
+        /// <summary>An int, as in Excel: more cells than an int holds (the whole sheet) overflow; CountLarge has them all.</summary>
+        public int Count => checked((int)CountLarge);
+        public dynamic CountLarge => view == 1 ? r2 - r1 + 1 : view == 2 ? c2 - c1 + 1 : (long)(r2 - r1 + 1) * (c2 - c1 + 1);
         public Range Rows => new Range(sheet, r1, c1, r2, c2, 1);
         public Range Columns => new Range(sheet, r1, c1, r2, c2, 2);
         public Range Cells => new Range(sheet, r1, c1, r2, c2);
@@ -383,12 +392,27 @@ namespace Microsoft.Office.Interop.Excel
         public dynamic Formula
         {
             get { return Map(c => c.Formula); }
-            set { Put((object)value, (c, v) => c.Text = Convert.ToString(v, CultureInfo.InvariantCulture) ?? ""); }
+            set
+            {
+                // Clearing touches only the cells that hold something, so a whole sheet clears at once.
+                if ("".Equals(value))
+                    foreach (Cell cell in Held())
+                        cell.Text = "";
+                else
+                    Put((object)value, (c, v) => c.Text = Convert.ToString(v, CultureInfo.InvariantCulture) ?? "");
+            }
         }
 
+        /// <summary>The format all the cells share; null when they differ, as in Excel.</summary>
         public object NumberFormatLocal
         {
-            get { return Top.Format; }
+            get
+            {
+                List<object> formats = Held().Select(c => c.Format).Distinct().ToList();
+                if (Held().Count() < (long)CountLarge && !formats.Contains("General"))
+                    formats.Add("General");
+                return formats.Count == 1 ? formats[0] : null;
+            }
             set { Put(value, (c, v) => c.Format = v); }
         }
 
@@ -487,6 +511,9 @@ namespace Microsoft.Office.Interop.Excel
         }
 
         internal Cell Top => sheet.Peek(r1, c1);
+
+        /// <summary>The stored cells of this range; the others are blank with the default formats.</summary>
+        private IEnumerable<Cell> Held() => sheet.cells.Where(kv => kv.Key.Item1 >= r1 && kv.Key.Item1 <= r2 && kv.Key.Item2 >= c1 && kv.Key.Item2 <= c2).Select(kv => kv.Value).ToList();
 
         /// <summary>One cell's value, or a 1-based object[,] of the cells' values.</summary>
         private object Map(Func<Cell, object> read)

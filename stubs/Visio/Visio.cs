@@ -18,6 +18,7 @@ namespace Microsoft.Office.Interop.Visio
         public Application() { Documents = new Documents(this); }
         public bool Visible { get; set; }
         public Documents Documents { get; }
+        public void Quit() { Documents.Clear(); }
         public string GetBuiltInStencilFile(VisBuiltInStencilTypes StencilType, VisMeasurementSystem MeasurementSystem) => StencilType + ".vssx";
     }
 
@@ -37,6 +38,7 @@ namespace Microsoft.Office.Interop.Visio
             return doc;
         }
 
+        internal void Clear() => list.Clear();
         public IEnumerator GetEnumerator() => list.GetEnumerator();
     }
 
@@ -47,6 +49,8 @@ namespace Microsoft.Office.Interop.Visio
         public Pages Pages { get; }
         public Masters Masters { get; } = new Masters();
         public void Close() { }
+        /// <summary>Nothing is drawn here, so there is no drawing to write.</summary>
+        public void SaveAs(string FileName) { }
     }
 
     public class Masters

@@ -31,8 +31,9 @@ namespace ExcelAddIn_Visio.Tests
             Assert.Contains("grouped rows 4-5 level 1", log.Keys);
             Assert.Contains("showLogButton: disabled", session.Run("ribbon"));
 
-            session.Answer("1").Run("sheet Sheet1", "click recordButton", "enter B2 5", "click stopButton", "click showLogButton");
+            session.Answer("1").Run("sheet Sheet1", "click recordButton", "enter B2 5", "type annotationBox Task B", "enter B3 6", "enter B4 7", "click stopButton", "click showLogButton");
             Assert.Contains("History Log2|", session.Run("sheets"));
+            Assert.Contains("grouped rows 5-6 level 1", session.Sheet("History Log2|").Keys);
         }
 
         [Fact]
@@ -41,7 +42,8 @@ namespace ExcelAddIn_Visio.Tests
             Session session = Logged("enter B2 42");
             session.Answer("1").Run("sheet Sheet1", "click recordButton", "enter B2 43", "enter B3 7", "click stopButton", "click showLogButton");
 
-            session.Run("click mergeHistoryButton");
+            session.Run("enter A1", "sheet History Log1| (2)", "click mergeHistoryButton");
+            Assert.StartsWith("Data Provenance: Unable to merge this worksheet", session.Dialogs.Last());
             Assert.Contains("sheet Master History tab Gold", session.Run("show Master History"));
             Assert.Equal(new[] { "|CellChange|$B$2|42|10", "|CellChange|$B$2|43|42", "|CellChange|$B$3|7|" }, session.Entries("Master History"));
 
@@ -133,10 +135,12 @@ namespace ExcelAddIn_Visio.Tests
         public void VisualizeChartsEachAnnotationRunAndPivotsTheTasks()
         {
             Session session = Logged("type annotationBox Task A", "enter B2 1", "type annotationBox Task B", "enter B3 2", "enter B4 3");
+            session.Run("enter G3 10:00:00", "enter G4 10:01:00", "enter G5 10:05:00", "enter G6 10:06:00", "enter G7 10:09:00");
             session.Run("type historyLogBox History Log1|", "click visualizeButton");
 
             var gantt = session.Sheet("History Log1| VizGantt");
             Assert.Equal(new[] { "Task", "Start", "Duration", "Task A", "Task B" }, new[] { gantt["A1"], gantt["B1"], gantt["C1"], gantt["A2"], gantt["A3"] });
+            Assert.Equal(new[] { "10:0:0", "00:01:00", "10:5:0", "00:04:00" }, new[] { gantt["B2"], gantt["C2"], gantt["B3"], gantt["C3"] });
             Assert.Contains("chart xlBarStacked source $A$1:$C$3 style 27, series 1 hidden fill, series 2 labels, legend deleted, category axis reversed", gantt.Keys);
             var pie = session.Sheet("History Log1| VizPie");
             Assert.Contains("pivot PivotTable1 at $A$1 source History Log1|!R2C1:R7C8 rows Task, Filename data Count of Timestamp (xlCount of Timestamp)", pie.Keys);

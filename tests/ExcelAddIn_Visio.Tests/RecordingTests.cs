@@ -48,8 +48,9 @@ namespace ExcelAddIn_Visio.Tests
         public void CellEditsAreLoggedWithNewAndOldValue()
         {
             Session session = new Session();
-            session.Run("enter A1 5", "enter B2 10");
+            session.Run("enter A1 5", "enter B2 10", "enter D1 1/2/2026", "enter E1 =A1");
             session.Answer("1").Run("click recordButton", "enter B2 42", "enter B2 42", "enter D4 7", "enter C1 =A1+B1", "enter A1:B1 6");
+            session.Run("select C1:E1", "command Copy", "select C1", "command Paste");
 
             Assert.Equal(new[]
             {
@@ -58,6 +59,24 @@ namespace ExcelAddIn_Visio.Tests
                 "|CellChange|$C$1|'=A1+B1|",
                 "|CellChange|$A$1|6|5",
                 "|CellChange|$B$1|6|",
+                "|Copy|C1:E1||",
+                "|Paste|C1||",
+            }, session.Log());
+        }
+
+        [Fact]
+        public void BlockChangesLogEveryCellTheyChange()
+        {
+            Session session = new Session();
+            session.Run("sheet Sheet2", "enter A1 a", "enter A2 b", "enter C1 c", "select A1:C5", "command Copy", "sheet Sheet1", "enter A1:A5 1");
+            session.Answer("1").Run("click recordButton", "select A1", "command Paste");
+
+            Assert.DoesNotContain("error", session.Run("select 1:1048576", "enter 1:1048576"));
+            Assert.Equal(new[]
+            {
+                "|Paste|A1||", "|CellChange|$A$1|a|1", "|CellChange|$C$1|c|", "|CellChange|$A$2|b|1",
+                "|CellChange|$A$3||1", "|CellChange|$A$4||1", "|CellChange|$A$5||1",
+                "|CellChange|$A$1||a", "|CellChange|$C$1||c", "|CellChange|$A$2||b",
             }, session.Log());
         }
 
@@ -70,11 +89,23 @@ namespace ExcelAddIn_Visio.Tests
 
             Assert.Contains("status: Disabled Range Detection.", session.Run("click toggleRange", "status"));
             Assert.Contains("toggleRange: enabled, not pressed", session.Run("ribbon"));
-            session.Run("select B2", "enter B2 =A1+B1");
+            session.Run("select B2", "enter B2 =A1+B1", "select C2:D2", "enter C2:D2 5");
             Assert.Contains("status: Enabled Range Detection.", session.Run("click toggleRange", "status"));
             session.Run("enter B2 3");
 
-            Assert.Equal(new[] { "|CellChange|$B$2|A1+B1|10", "|CellChange|$B$2|3|=A1+B1" }, session.Log());
+            Assert.Equal(new[] { "|CellChange|$B$2|A1+B1|10", "|CellChange|$C$2|5|", "|CellChange|$D$2|5|", "|CellChange|$B$2|3|=A1+B1" }, session.Log());
+        }
+
+        [Fact]
+        public void RangeDetectionStaysOffForARangeTooLargeToTrack()
+        {
+            Session session = new Session();
+            session.Run("enter Z300000 x");
+            session.Answer("1").Run("click recordButton", "click toggleRange");
+
+            string state = session.Run("status", "ribbon");
+            Assert.Contains("status: Range Detection has been disabled to avoid negative performance issues.", state);
+            Assert.Contains("toggleRange: enabled, not pressed", state);
         }
 
         [Fact]
@@ -132,6 +163,8 @@ namespace ExcelAddIn_Visio.Tests
         {
             Session session = Session.Recording();
             session.Run("select B2", "format B2 0%", "select C3", "align C3 center", "select D4", "format D4 0.0", "align D4 top", "select A1");
+            session.Run("format E5 0%", "select E5:F5", "select A2");
+            Assert.Equal(new object[] { "0%", "General" }, new[] { "E5", "F5" }.Select(a => ((Microsoft.Office.Interop.Excel.Worksheet)session.Host.App.ActiveSheet).get_Range(a).NumberFormatLocal));
 
             Assert.Equal(new[]
             {
