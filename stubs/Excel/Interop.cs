@@ -408,8 +408,9 @@ namespace Microsoft.Office.Interop.Excel
         {
             get
             {
-                List<object> formats = Held().Select(c => c.Format).Distinct().ToList();
-                if (Held().Count() < (long)CountLarge && !formats.Contains("General"))
+                List<Cell> held = Held();
+                List<object> formats = held.Select(c => c.Format).Distinct().ToList();
+                if (held.Count < (long)CountLarge && !formats.Contains("General"))
                     formats.Add("General");
                 return formats.Count == 1 ? formats[0] : null;
             }
@@ -513,7 +514,7 @@ namespace Microsoft.Office.Interop.Excel
         internal Cell Top => sheet.Peek(r1, c1);
 
         /// <summary>The stored cells of this range; the others are blank with the default formats.</summary>
-        private IEnumerable<Cell> Held() => sheet.cells.Where(kv => kv.Key.Item1 >= r1 && kv.Key.Item1 <= r2 && kv.Key.Item2 >= c1 && kv.Key.Item2 <= c2).Select(kv => kv.Value).ToList();
+        private List<Cell> Held() => sheet.cells.Where(kv => kv.Key.Item1 >= r1 && kv.Key.Item1 <= r2 && kv.Key.Item2 >= c1 && kv.Key.Item2 <= c2).Select(kv => kv.Value).ToList();
 
         /// <summary>One cell's value, or a 1-based object[,] of the cells' values.</summary>
         private object Map(Func<Cell, object> read)
