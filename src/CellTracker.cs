@@ -91,11 +91,10 @@ namespace ExcelAddIn_Visio
         private long getRangeSize()
         {
             Excel.Worksheet sheet = applicationObject.ActiveSheet;
-            Excel.Range rng = sheet.Range["A1", System.Type.Missing];
             // Relative A1 address of the used range; a multi-cell address like "B2:D9" makes the
             // range below span A1 to D9.
             string s = sheet.UsedRange.Address[false, false, Excel.XlReferenceStyle.xlA1, System.Type.Missing, System.Type.Missing];
-            rng = sheet.Range["A1", s];
+            Excel.Range rng = sheet.Range["A1", s];
             // CountLarge, since Count overflows past an int's range of cells.
             return Convert.ToInt64(rng.CountLarge);
         }
@@ -117,7 +116,6 @@ namespace ExcelAddIn_Visio
             }
             System.Diagnostics.Stopwatch watch = new System.Diagnostics.Stopwatch();
             watch.Start();
-            string additional = "";
             node.sheetValues = getSheetValues(node, sheet);
             if (node.sheetValues == null)
             {
@@ -130,7 +128,7 @@ namespace ExcelAddIn_Visio
                 watch.Stop();
                 TimeSpan s = watch.Elapsed;
                 // Whole seconds, minutes included, then the remaining milliseconds.
-                string title = string.Format("{0}" + "Time Elapsed: {1} seconds, and {2} milliseconds.", additional, (int)s.TotalSeconds, s.Milliseconds);
+                string title = string.Format("Time Elapsed: {0} seconds, and {1} milliseconds.", (int)s.TotalSeconds, s.Milliseconds);
                 applicationObject.StatusBar += title;
             }
         }
@@ -143,10 +141,8 @@ namespace ExcelAddIn_Visio
             object[,] rangeValues = null;
             try
             {
-                Excel.Worksheet sheet = sheetToExtract;
-                Excel.Range rng = sheet.Range["A1", System.Type.Missing];
-                string s = sheet.UsedRange.Address[false, false, Excel.XlReferenceStyle.xlA1, System.Type.Missing, System.Type.Missing];
-                rng = sheet.Range["A1", s];
+                string s = sheetToExtract.UsedRange.Address[false, false, Excel.XlReferenceStyle.xlA1, System.Type.Missing, System.Type.Missing];
+                Excel.Range rng = sheetToExtract.Range["A1", s];
                 int size = rng.Cells.Count;
                 // A multi-cell Value comes back as a 1-based object[,], but a single cell returns
                 // a scalar, so that case is wrapped.
@@ -189,13 +185,12 @@ namespace ExcelAddIn_Visio
             {
                 node = sheetView[sheet];
             }
-            // The names are swapped: 1048576 is the rows in a full column and 16384 the columns in
-            // a full row.
-            const int MAX_COL = 1048576;
-            const int MAX_ROW = 16384;
+            // The number of cells in a whole column and in a whole row.
+            const int CELLS_IN_COLUMN = 1048576;
+            const int CELLS_IN_ROW = 16384;
             // A whole column selected as target signals column insert or delete; the new
             // snapshot's width tells which. CountLarge, since Count overflows for the whole sheet.
-            if (Target.CountLarge == MAX_COL && Target.Columns.Count == 1)
+            if (Target.CountLarge == CELLS_IN_COLUMN && Target.Columns.Count == 1)
             {
                 object[,] tmp = getSheetValues(node, sheet);
                 if (tmp != null && node.sheetValues != null)
@@ -216,7 +211,7 @@ namespace ExcelAddIn_Visio
                     }
                 }
             }
-            else if (Target.CountLarge == MAX_ROW && Target.Rows.Count == 1)
+            else if (Target.CountLarge == CELLS_IN_ROW && Target.Rows.Count == 1)
             {
                 object[,] tmp = getSheetValues(node, sheet);
                 if (tmp != null && node.sheetValues != null)
@@ -291,7 +286,6 @@ namespace ExcelAddIn_Visio
                         else if (rng != null)
                             cellChange_NewRange(node, sheet, tmp, rng, "CellChange", WithinNew, WithinOld);
                     }
-                    node.sheetValues = null;
                     node.sheetValues = tmp;
                 }
             }
