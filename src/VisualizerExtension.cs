@@ -50,20 +50,20 @@ namespace ExcelAddIn_Visio{
                 // the last existing tab.
                 Worksheet newWorksheetGantt = (Worksheet)xlSheets.Add(xlSheets[numOfSheets]);
             
-                ((Microsoft.Office.Interop.Excel._Worksheet)newWorksheetGantt).get_Range("A1", "A1").Formula = "Task";
-                ((Microsoft.Office.Interop.Excel._Worksheet)newWorksheetGantt).get_Range("B1", "B1").Formula = "Start";
-                ((Microsoft.Office.Interop.Excel._Worksheet)newWorksheetGantt).get_Range("C1", "C1").Formula = "Duration";
+                newWorksheetGantt.get_Range("A1", "A1").Formula = "Task";
+                newWorksheetGantt.get_Range("B1", "B1").Formula = "Start";
+                newWorksheetGantt.get_Range("C1", "C1").Formula = "Duration";
             
                 string colCell = null;
-                long p = 2;
+                long row = 2;
                 foreach (GroupTimes gt in gtList){
-                    colCell = "A"+p.ToString();
-                    ((Microsoft.Office.Interop.Excel._Worksheet)newWorksheetGantt).get_Range(colCell, colCell).Formula = gt.getGroupDescription();            
-                    colCell = "B"+p.ToString();
-                    ((Microsoft.Office.Interop.Excel._Worksheet)newWorksheetGantt).get_Range(colCell, colCell).Formula = gt.getBeginningTime().Hour + ":" + gt.getBeginningTime().Minute + ":" + gt.getBeginningTime().Second;
-                    colCell = "C"+p.ToString();
-                    ((Microsoft.Office.Interop.Excel._Worksheet)newWorksheetGantt).get_Range(colCell, colCell).Formula = gt.getDuration().ToString();
-                    p++;   
+                    colCell = "A"+row.ToString();
+                    newWorksheetGantt.get_Range(colCell, colCell).Formula = gt.getGroupDescription();            
+                    colCell = "B"+row.ToString();
+                    newWorksheetGantt.get_Range(colCell, colCell).Formula = gt.getBeginningTime().Hour + ":" + gt.getBeginningTime().Minute + ":" + gt.getBeginningTime().Second;
+                    colCell = "C"+row.ToString();
+                    newWorksheetGantt.get_Range(colCell, colCell).Formula = gt.getDuration().ToString();
+                    row++;   
                 }
                 
                 CustomChart chartGantt = new CustomChart();
@@ -76,15 +76,15 @@ namespace ExcelAddIn_Visio{
                     newWorksheetGantt.Tab.Color = Constants.HISTORY_COLOR;
                 }
                 Microsoft.Office.Interop.Excel.Range firstCell = newWorksheetGantt.Cells[1, 1];
-                // p was incremented after the last row, so p - 1 is the last written row; the
+                // row was incremented after the last row, so row - 1 is the last written row; the
                 // range covers the header plus every group.
-                Microsoft.Office.Interop.Excel.Range lastCell = newWorksheetGantt.Cells[p - 1, 3];
-                string result = chartGantt.createGanttChart(app, newWorksheetGantt, ((Microsoft.Office.Interop.Excel._Worksheet)newWorksheetGantt).get_Range(firstCell, lastCell));
+                Microsoft.Office.Interop.Excel.Range lastCell = newWorksheetGantt.Cells[row - 1, 3];
+                chartGantt.createGanttChart(app, newWorksheetGantt, newWorksheetGantt.get_Range(firstCell, lastCell));
             
                 // The pivot source runs from row 2 to the last used row, across columns 1 to 8 of
                 // the history sheet, in R1C1 form.
-                long pTable = WorksheetUtilities.getLastRow(wksht, 3, 8);
-                string fromPivotTable = "!R" + 2 + "C1" + ":R" + pTable + "C" + 8;        
+                long lastLogRow = WorksheetUtilities.getLastRow(wksht, Constants.HISTORY_START_ROW, Constants.HISTORY_COL_USER);
+                string fromPivotTable = "!R" + Constants.HISTORY_HEADING_ROW + "C1" + ":R" + lastLogRow + "C" + Constants.HISTORY_COL_USER;        
                 // The pie sheet uses the same index captured before the Gantt sheet was added.
                 Worksheet newWorksheetPie = (Worksheet)xlSheets.Add(xlSheets[numOfSheets]);
                 newWorksheetPie.Name = vizPieName;
@@ -96,11 +96,11 @@ namespace ExcelAddIn_Visio{
                 }
 
                 CustomChart chartPie = new CustomChart();
-                result = chartPie.createPivotTable(app, wksht, newWorksheetPie, fromPivotTable);                
+                chartPie.createPivotTable(app, wksht, newWorksheetPie, fromPivotTable);                
                 // The pie chart is sized from the last used row in column A of the pivot sheet, so
                 // the pivot table must be created first.
                 long lastRow = WorksheetUtilities.getLastRow(newWorksheetPie, 1, 1);                
-                result += chartPie.createPieChart(app, newWorksheetPie, lastRow);
+                chartPie.createPieChart(app, newWorksheetPie, lastRow);
 
             }catch (Exception e){
                 GeneralUtilities.Alert("Unable to create charts. \n " + e.Message);
@@ -110,99 +110,99 @@ namespace ExcelAddIn_Visio{
           
 
         private void extractGroupTimes(Worksheet histSheet) {            
-            Microsoft.Office.Interop.Excel.Range cell = null;
-            Microsoft.Office.Interop.Excel.Range cell_ = null;
-            Microsoft.Office.Interop.Excel.Range cellP = null;
-            Microsoft.Office.Interop.Excel.Range cellP_ = null; 
+            Microsoft.Office.Interop.Excel.Range taskCell = null;
+            Microsoft.Office.Interop.Excel.Range timeCell = null;
+            Microsoft.Office.Interop.Excel.Range startCell = null;
+            Microsoft.Office.Interop.Excel.Range endCell = null; 
            
             // The list is replaced on every call so groups from an earlier visualize call are not
             // carried over.
             gtList = new List<GroupTimes>();
                       
-            long i = 3;
-            string cmpStr = " ";
-            string cmpStr_ = " ";
-            string prevRow = " ";
-            string cellPrevRow = " ";
-            string cellPrevRowValue = " ";
-            string cellPrevRowValue_ = " ";
+            long i = Constants.HISTORY_START_ROW;
+            string groupLabel = " ";
+            string label = " ";
+            string groupStartRow = " ";
+            string groupEndRow = " ";
+            string startAddress = " ";
+            string endAddress = " ";
 
             try {
-                string cellValue = "G" + i;
-                cell_ = ((Microsoft.Office.Interop.Excel._Worksheet)histSheet).get_Range(cellValue, cellValue);
-                cellValue = "A" + i;
+                string address = "G" + i;
+                timeCell = histSheet.get_Range(address, address);
+                address = "A" + i;
 
                 GroupTimes gTimes = null;
-                prevRow = i.ToString();
+                groupStartRow = i.ToString();
 
                 // Loop stops at the first empty cell in column G, so a blank time cell ends the
                 // read even if later rows hold data.
-                while (cell_.Value != null) {
-                    cell = ((Microsoft.Office.Interop.Excel._Worksheet)histSheet).get_Range(cellValue, cellValue);
-                    if (cell.Value != null) {
-                        cmpStr_ = cell.Formula;
+                while (timeCell.Value != null) {
+                    taskCell = histSheet.get_Range(address, address);
+                    if (taskCell.Value != null) {
+                        label = taskCell.Formula;
                         // A new group starts whenever column A's formula text differs from the
                         // previous group's; rows with an empty A cell stay in the current group.
-                        if (!cmpStr_.Equals(cmpStr)) {
+                        if (!label.Equals(groupLabel)) {
 
-                            cellPrevRow = (i - 1).ToString();
+                            groupEndRow = (i - 1).ToString();
                             // Row 3 is the first data row, so there is no earlier group to close
                             // when the first label is seen.
-                            if (i != 3) {
+                            if (i != Constants.HISTORY_START_ROW) {
 
-                                // prevRow is the first row of the group being closed and
-                                // cellPrevRow its last row; e.g. a group in rows 3 to 5 closed at
+                                // groupStartRow is the first row of the group being closed and
+                                // groupEndRow its last row; e.g. a group in rows 3 to 5 closed at
                                 // row 6 reads G3 as start and G5 as end.
-                                cellPrevRowValue = "G" + prevRow;
-                                cellPrevRowValue_ = "G" + cellPrevRow;
+                                startAddress = "G" + groupStartRow;
+                                endAddress = "G" + groupEndRow;
 
-                                cellP = ((Microsoft.Office.Interop.Excel._Worksheet)histSheet).get_Range(cellPrevRowValue, cellPrevRowValue);
-                                cellP_ = ((Microsoft.Office.Interop.Excel._Worksheet)histSheet).get_Range(cellPrevRowValue_, cellPrevRowValue_);
+                                startCell = histSheet.get_Range(startAddress, startAddress);
+                                endCell = histSheet.get_Range(endAddress, endAddress);
 
                                 // Column G must hold Excel dates; any other value makes the cast
                                 // throw, and the catch then ends reading with the groups gathered
                                 // so far.
-                                DateTime initialTime = (DateTime)cellP.Value;
-                                DateTime finalTime = (DateTime)cellP_.Value;
+                                DateTime initialTime = (DateTime)startCell.Value;
+                                DateTime finalTime = (DateTime)endCell.Value;
 
-                                gTimes = new GroupTimes(cmpStr, initialTime, finalTime);
+                                gTimes = new GroupTimes(groupLabel, initialTime, finalTime);
                                 gtList.Add(gTimes);
 
                             }
 
                             // The next group's first row is the row holding the new label.
-                            prevRow = i.ToString();
-                            cmpStr = cmpStr_;
+                            groupStartRow = i.ToString();
+                            groupLabel = label;
                         }
                     }
 
                     i++;
-                    cellValue = "G" + i;
-                    cell_ = ((Microsoft.Office.Interop.Excel._Worksheet)histSheet).get_Range(cellValue, cellValue);
+                    address = "G" + i;
+                    timeCell = histSheet.get_Range(address, address);
 
               
-                    cellValue = "A" + i;
+                    address = "A" + i;
                 }
 
                 // After the loop, i is the first empty G row, so i - 1 is the last row of the
                 // final group.
-                cellPrevRow = (i - 1).ToString();
+                groupEndRow = (i - 1).ToString();
 
-                // prevRow is set to "3" before the loop, so this branch only runs if that value is
-                // changed.
-                if (prevRow.Equals(" ")) prevRow = "3";
-                cellPrevRowValue = "G" + prevRow;
-                cellPrevRowValue_ = "G" + cellPrevRow;
+                // groupStartRow is set to "3" before the loop, so this branch only runs if that value
+                // is changed.
+                if (groupStartRow.Equals(" ")) groupStartRow = "3";
+                startAddress = "G" + groupStartRow;
+                endAddress = "G" + groupEndRow;
 
-                cellP = ((Microsoft.Office.Interop.Excel._Worksheet)histSheet).get_Range(cellPrevRowValue, cellPrevRowValue);
-                cellP_ = ((Microsoft.Office.Interop.Excel._Worksheet)histSheet).get_Range(cellPrevRowValue_, cellPrevRowValue_);
+                startCell = histSheet.get_Range(startAddress, startAddress);
+                endCell = histSheet.get_Range(endAddress, endAddress);
  
-                DateTime init = (DateTime)cellP.Value;
-                DateTime end = (DateTime)cellP_.Value;
+                DateTime init = (DateTime)startCell.Value;
+                DateTime end = (DateTime)endCell.Value;
 
                 // The last group is added here because the loop only closes a group when a new
                 // label appears.
-                gTimes = new GroupTimes(cmpStr, init, end);
+                gTimes = new GroupTimes(groupLabel, init, end);
                 gtList.Add(gTimes);
  
             } catch (Exception) {
@@ -339,7 +339,7 @@ namespace ExcelAddIn_Visio{
         
 
         private void addCommentWeb(Worksheet wksht, string url, string cellRange) {
-            Microsoft.Office.Interop.Excel.Range cell = ((Microsoft.Office.Interop.Excel._Worksheet)wksht).get_Range(cellRange, Type.Missing);
+            Microsoft.Office.Interop.Excel.Range cell = wksht.get_Range(cellRange, Type.Missing);
             string address = extractAddress(wksht, cell, url);
             foreach (Microsoft.Office.Interop.Excel.Range c in cell){
                 c.AddComment(address);
@@ -374,14 +374,13 @@ namespace ExcelAddIn_Visio{
         private void addCommentPivot(Worksheet wksht, Microsoft.Office.Interop.Excel.Range cellRange) {
 
            GeneralUtilities.Alert("Converting pivot table into text to assign data source"); 
-           Microsoft.Office.Interop.Excel.PivotTables pvts = (Microsoft.Office.Interop.Excel.PivotTables)((Microsoft.Office.Interop.Excel._Worksheet)wksht).PivotTables(Type.Missing);
+           Microsoft.Office.Interop.Excel.PivotTables pvts = (Microsoft.Office.Interop.Excel.PivotTables)wksht.PivotTables(Type.Missing);
            
            if (pvts.Count > 0){
                
-               int a = 1;
                // Only the first pivot table on the sheet gives the source name, even when more are
                // present.
-               string pName = (string)pvts.Item(a).SourceData;
+               string pName = (string)pvts.Item(1).SourceData;
 
                // Pasting values over the pivot cells turns them into plain text so each cell can
                // carry a comment.

@@ -159,8 +159,6 @@ namespace Microsoft.Office.Interop.Excel
     public interface _Worksheet
     {
         string Name { get; set; }
-        Range get_Range(object Cell1, object Cell2 = null);
-        object PivotTables(object Index = null);
     }
 
     public class Worksheet : _Worksheet
