@@ -70,7 +70,6 @@ namespace ExcelAddIn_Visio
                     else
                         afterProperties.NumberFormatLocal = (string)rangeAfter.NumberFormatLocal;
 
-                    _ChangeEntry = null;
                     // Number format is checked before alignment, so when both changed the list
                     // holds the format entry first.
                     _ChangeEntry = CompareCellsandLogNumberFormat(this.beforeProperties, this.afterProperties);
@@ -104,11 +103,11 @@ namespace ExcelAddIn_Visio
         }
 
         /// <summary>
-        /// Parameters shadow the rangeBefore and rangeAfter fields; the entry's location is read
-        /// from the parameter. When both horizontal and vertical alignment changed, the vertical
-        /// labels overwrite the horizontal ones, so one entry describes only the vertical change.
+        /// The entry's location is read from afterProperties. When both horizontal and vertical
+        /// alignment changed, the vertical labels overwrite the horizontal ones, so one entry
+        /// describes only the vertical change.
         /// </summary>
-        private ChangeEntry CompareCellsandLogAlignment(PropertyTracker.DisplayProperties rangeBefore, PropertyTracker.DisplayProperties rangeAfter)
+        private ChangeEntry CompareCellsandLogAlignment(PropertyTracker.DisplayProperties beforeProperties, PropertyTracker.DisplayProperties afterProperties)
         {
             string workbookName = applicationObject.ActiveWorkbook.Name;
 
@@ -116,71 +115,71 @@ namespace ExcelAddIn_Visio
             string _before = null;
             string _after = null;
 
-            if (rangeBefore.HAlign != rangeAfter.HAlign)
+            if (beforeProperties.HAlign != afterProperties.HAlign)
             {
-                // Both -4131 and 1 are labelled Left Align. Values not listed leave the label null
-                // while the entry can still be produced from the other side.
-                if ((int)rangeAfter.HAlign == -4131 || (int)rangeAfter.HAlign == 1)
+                // Both LEFT_ALIGN and 1 (xlGeneral) are labelled Left Align. Values not listed leave
+                // the label null while the entry can still be produced from the other side.
+                if (afterProperties.HAlign == Constants.LEFT_ALIGN || afterProperties.HAlign == 1)
                 {
                     _after = "Left Align";
                     isMade = true;
                 }
-                if ((int)rangeAfter.HAlign == -4108)
+                if (afterProperties.HAlign == Constants.CENTER_ALIGN)
                 {
                     _after = "Center Align";
                     isMade = true;
                 } 
-                if ((int)rangeAfter.HAlign == -4152)
+                if (afterProperties.HAlign == Constants.RIGHT_ALIGN)
                 {
                     _after = "Right Align";
                     isMade = true;
                 }
 
-                if ((int)rangeBefore.HAlign == -4131 || (int)rangeBefore.HAlign == 1)
+                if (beforeProperties.HAlign == Constants.LEFT_ALIGN || beforeProperties.HAlign == 1)
                 {
                     _before = "Left Align";
                     isMade = true;
                 }
-                if ((int)rangeBefore.HAlign == -4108)
+                if (beforeProperties.HAlign == Constants.CENTER_ALIGN)
                 {
                     _before = "Center Align";
                     isMade = true;
                 }
-                if ((int)rangeBefore.HAlign == -4152)
+                if (beforeProperties.HAlign == Constants.RIGHT_ALIGN)
                 {
                     _before = "Right Align";
                     isMade = true;
                 }
             }
-            if (rangeBefore.VAlign != rangeAfter.VAlign)
+            if (beforeProperties.VAlign != afterProperties.VAlign)
             {
-                if ((int)rangeAfter.VAlign == -4160)
+                if (afterProperties.VAlign == Constants.TOP_ALIGN)
                 {
                     _after = "Top Align";
                     isMade = true;
                 }
-                if ((int)rangeAfter.VAlign == -4108)
+                if (afterProperties.VAlign == Constants.MIDDLE_ALIGN)
                 {
                     _after = "Middle Align";
                     isMade = true;
                 }
-                if ((int)rangeAfter.VAlign == -4107)
+                if (afterProperties.VAlign == Constants.BOTTOM_ALIGN)
                 {
                     _after = "Bottom Align";
                     isMade = true;
                 }
 
-                if ((int)rangeBefore.VAlign == -4160)
+                if (beforeProperties.VAlign == Constants.TOP_ALIGN)
                 {
                     _before = "Top Align";
                     isMade = true;
                 }
-                if ((int)rangeBefore.VAlign == -4108)
+                if (beforeProperties.VAlign == Constants.MIDDLE_ALIGN)
                 {
                     _before = "Middle Align";
                     isMade = true;
                 }
-                if ((int)rangeBefore.VAlign == -4107)
+                if (beforeProperties.VAlign == Constants.BOTTOM_ALIGN)
                 {
                     _before = "Bottom Align";
                     isMade = true;
@@ -188,7 +187,7 @@ namespace ExcelAddIn_Visio
             }
             if (isMade)
             {
-                ChangeEntry _ChangeEntry = new ChangeEntry("AlignmentChanged", workbookName, applicationObject.ActiveSheet, rangeAfter.Location, DateTime.Now, _after, _before);
+                ChangeEntry _ChangeEntry = new ChangeEntry("AlignmentChanged", workbookName, applicationObject.ActiveSheet, afterProperties.Location, DateTime.Now, _after, _before);
 
                 return _ChangeEntry;
             }
