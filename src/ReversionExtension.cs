@@ -84,11 +84,10 @@ namespace ExcelAddIn_Visio
         {
             // Rows 1 and 2 of the history sheet are not treated as entries. A redo starts at row
             // 3.
-            int row = 3;//initialize the starting row (in the history log) to loop through and make the changes specified
+            int row = (int)Constants.HISTORY_START_ROW;//initialize the starting row (in the history log) to loop through and make the changes specified
             // currentVersion is used as a column letter. Appending a row number gives the cell
             // that holds this entry's "Y" mark for the chosen version, for example "K" + 5 gives
             // "K5".
-            String originalPrefix = currentVersion;
             Excel.Range cell = null;
             Excel.Range cell2 = null;
             Excel.Worksheet dataWkst = null;
@@ -107,7 +106,7 @@ namespace ExcelAddIn_Visio
                 // entries in F3 to F7, an undo visits rows 7, 6, 5, 4 and 3.
                 if (undo)//if we're running an undo operation, get the last version in the list (this could have increased over multiple undos, and is different than the "most recent" un-undone version)
                 {
-                    row = 2;
+                    row = (int)Constants.HISTORY_HEADING_ROW;
                     while (true)
                     {
                         location = "F" + (row + 1);
@@ -129,7 +128,7 @@ namespace ExcelAddIn_Visio
                     typeOfChange = cell.Formula.ToString();
                     // The backward walk stops once it passes row 3, so header rows are never read
                     // as changes.
-                    if (row < 3 && undo)
+                    if (row < Constants.HISTORY_START_ROW && undo)
                     {//undo on the current version is not allowed - you will get an alert to let you know. so exit out of loop
                         break;
                     }
@@ -147,7 +146,7 @@ namespace ExcelAddIn_Visio
                         // this version.
                         if (typeOfChange.Equals("Annotation"))
                         {//Annotations are different than other actions. They apply to a chunk (block) of cells that are grouped together with one value, so to undo/redo an annotation we need to check whether the group of cells is highlighted or not
-                            location = originalPrefix + row;
+                            location = currentVersion + row;
                             if (isSelected(histSheet, location))
                                 isAnnotation = true;
                             else
@@ -155,7 +154,7 @@ namespace ExcelAddIn_Visio
                         }
                         else if (typeOfChange.Equals("SheetRowInsert") || typeOfChange.Equals("SheetColumnInsert") || typeOfChange.Equals("SheetRowDelete") || typeOfChange.Equals("SheetColumnDelete"))
                         {
-                            location = originalPrefix + row;
+                            location = currentVersion + row;
                             if (isAnnotation || (!isAnnotation && isSelected(histSheet, location)))
                             {//check if it's in the middle of annotation, if not check if the item is highlighted (were the values changed in the current version). if neither of these conditions are true, then don't need to do anything
                                 location = "E" + row;
@@ -175,22 +174,19 @@ namespace ExcelAddIn_Visio
                         }
                         else if (typeOfChange.Equals("CellChange"))
                         {
-                            location = originalPrefix + row;
+                            location = currentVersion + row;
                             if (isAnnotation || (!isAnnotation && isSelected(histSheet, location)))
                             {//check if it's in the middle of annotation, if not check if the item is highlighted (were the values changed in the current version). if neither of these conditions are true, then don't need to do anything
                                 location = "E" + row;
                                 cell = histSheet.Range[location, location];
                                 location2 = valueColumn + row;
                                 cell2 = histSheet.Range[location2, location2];
-                                // typeOfChange is reused here to hold the target cell address from
-                                // column E, not a change type.
-                                typeOfChange = cell.Formula.ToString();
                                 dataWkst = getDataWorksheet(histSheet, row);
                                 if (dataWkst != null)
                                 {
                                     // Passing undo as the highlight flag makes reverted cells
                                     // yellow and clears the fill on reapplied cells.
-                                    updateData(dataWkst, typeOfChange, cell2.Formula.ToString(), undo);//make the necessary cell entry to undo/redo, while also controlling the highlight
+                                    updateData(dataWkst, cell.Formula.ToString(), cell2.Formula.ToString(), undo);//make the necessary cell entry to undo/redo, while also controlling the highlight
                                 }
                                 if (!hasUndo)
                                     setUndo(undo);//keep track of # redos just after a redo and before an undo action (or vice versa)
@@ -299,7 +295,7 @@ namespace ExcelAddIn_Visio
             {
                 // location may address a single cell. Insert and Delete shift only that range, not
                 // the whole row or column, unless the address names an entire row or column.
-                Excel.Range row = sheet.Range[location, location];
+                Excel.Range range = sheet.Range[location, location];
                 if (undo)
                 {
                     // Each undo branch performs the inverse of the recorded change. Example: an
@@ -307,57 +303,57 @@ namespace ExcelAddIn_Visio
                     // inserts and shifts down.
                     if (typeOfChange.Equals("DecimalsIncrease"))
                     {
-                        row.NumberFormatLocal = newValue;
+                        range.NumberFormatLocal = newValue;
                     }
                     else if (typeOfChange.Equals("SheetRowInsert"))
                     {
-                        row.Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
+                        range.Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
                     }
                     else if (typeOfChange.Equals("SheetRowDelete"))
                     {
-                        row.Insert(Excel.XlInsertShiftDirection.xlShiftDown);
+                        range.Insert(Excel.XlInsertShiftDirection.xlShiftDown);
                     }
                     else if (typeOfChange.Equals("SheetColumnInsert"))
                     {
-                        row.Delete(Excel.XlDeleteShiftDirection.xlShiftToLeft);
+                        range.Delete(Excel.XlDeleteShiftDirection.xlShiftToLeft);
                     }
                     else if (typeOfChange.Equals("SheetColumnDelete"))
                     {
-                        row.Insert(Excel.XlInsertShiftDirection.xlShiftToRight);
+                        range.Insert(Excel.XlInsertShiftDirection.xlShiftToRight);
                     }
                 }
                 else
                 {
                     if (typeOfChange.Equals("DecimalsIncrease"))
                     {
-                        row.NumberFormatLocal = newValue;
+                        range.NumberFormatLocal = newValue;
                     }
                     else if (typeOfChange.Equals("SheetRowInsert"))
                     {
-                        row.Insert(Excel.XlInsertShiftDirection.xlShiftDown);
+                        range.Insert(Excel.XlInsertShiftDirection.xlShiftDown);
                     }
                     else if (typeOfChange.Equals("SheetRowDelete"))
                     {
-                        row.Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
+                        range.Delete(Excel.XlDeleteShiftDirection.xlShiftUp);
                     }
                     else if (typeOfChange.Equals("SheetColumnInsert"))
                     {
-                        row.Insert(Excel.XlInsertShiftDirection.xlShiftToRight);
+                        range.Insert(Excel.XlInsertShiftDirection.xlShiftToRight);
                     }
                     else if (typeOfChange.Equals("SheetColumnDelete"))
                     {
-                        row.Delete(Excel.XlDeleteShiftDirection.xlShiftToLeft);
+                        range.Delete(Excel.XlDeleteShiftDirection.xlShiftToLeft);
                     }
                 }
                 // The fill is set on the range after the insert or delete, so it lands on whatever
                 // cells now sit at that address. Undo marks them yellow and redo clears them.
                 if (undo)
                 {
-                    row.Interior.Color = System.Drawing.Color.Yellow;
+                    range.Interior.Color = System.Drawing.Color.Yellow;
                 }
                 else
                 {
-                    row.Interior.ColorIndex = 0;//no fill
+                    range.Interior.ColorIndex = 0;//no fill
                 }
             }
             catch (Exception)
