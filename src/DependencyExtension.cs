@@ -69,7 +69,7 @@ namespace ExcelAddIn_Visio
 
         private List<AffectedArea> getAffectedAreaList(Excel.Worksheet historySheet)
         {
-            int rowNumber = 3;
+            int rowNumber = (int)Constants.HISTORY_START_ROW;
             List<AffectedArea> affectedAreaList = new List<AffectedArea>();
             try
             {
@@ -77,7 +77,7 @@ namespace ExcelAddIn_Visio
                 
                 Excel.Range locationRange = historySheet.Range[locationString, locationString];
                 string eventType = " ";
-                string dataInA = " ";
+                string affectedLocation = " ";
                 // Reads column F from row 3 down and stops at the first empty cell; any exception
                 // ends the scan and the areas found so far are returned.
                 while (locationRange.get_Value() != null)
@@ -90,8 +90,8 @@ namespace ExcelAddIn_Visio
                     {
                         locationString = "E" + rowNumber.ToString();
                         locationRange = historySheet.Range[locationString, locationString];
-                        dataInA = locationRange.Formula;
-                        AffectedArea area = new AffectedArea(dataInA, rowNumber);
+                        affectedLocation = locationRange.Formula;
+                        AffectedArea area = new AffectedArea(affectedLocation, rowNumber);
                         affectedAreaList.Add(area);
                         
                     }
@@ -108,30 +108,24 @@ namespace ExcelAddIn_Visio
 
         private List<string> getSelectedLocations(Excel.Worksheet historySheet)
         {
-            int rowNumber = 3;
+            int rowNumber = (int)Constants.HISTORY_START_ROW;
             string locationString = "";
-            string formulaColumn = currentVersion;
             bool selected = false;
-            string txt = " ";
             List<string> selectedLocationList = new List<string>();
             locationString = "F" + rowNumber.ToString();
             Excel.Range locationRange = historySheet.Range[locationString, locationString];
-            txt = "selected location list: before while loop "  + txt;
             try
             {
                 // The log is read from row 3 down and stops at the first row whose column F is
                 // empty, so a blank row in the middle ends the scan early.
                 while (locationRange != null && locationRange.get_Value() != null)
                 {
-                    txt = "selected location list: while loop" + (rowNumber.ToString()) +" " + txt;
-                    
                     // An "Annotation" row sets whether the cell changes after it count as
                     // selected: a "Y" in the version column turns it on, anything else turns it
                     // off, until the next annotation.
                     if (locationRange.get_Value().Equals("Annotation"))
                     {
-                        txt = "selected location list: annotation" + (rowNumber.ToString()) + " " + txt;
-                        locationString = formulaColumn + rowNumber.ToString();
+                        locationString = currentVersion + rowNumber.ToString();
                         if (isSelected(historySheet, locationString))
                             selected = true;
                         else
@@ -155,8 +149,7 @@ namespace ExcelAddIn_Visio
                         }
                         else
                         {
-                            txt = "selected location list: cellsChanged" + (rowNumber.ToString()) + " " + txt;
-                            locationString = formulaColumn + rowNumber.ToString();
+                            locationString = currentVersion + rowNumber.ToString();
                             if (isSelected(historySheet, locationString))
                             {
                                 locationString = "E" + rowNumber.ToString();
@@ -181,7 +174,7 @@ namespace ExcelAddIn_Visio
 
         private List<int> getFormulaRowList(List<string> selectedLocationList, List<AffectedArea> affectedAreaList)
         {
-            int affectedRow, formulaRow, selectedLocation;
+            int affectedRow, selectedRow;
             string affectedRowString;
             List<int> formulaRowList = new List<int>();
             try
@@ -192,11 +185,11 @@ namespace ExcelAddIn_Visio
                     {
                         affectedRowString = area.getAffectedRow();
                         affectedRow = WorksheetUtilities.getRowNumber(affectedRowString);
-                        selectedLocation = WorksheetUtilities.getRowNumber(address);
+                        selectedRow = WorksheetUtilities.getRowNumber(address);
                         // Only the row number of each address is compared, so a column insert or
                         // delete is treated like a row change at the row in its address. A change
                         // on the same row as the event counts.
-                        if (affectedRow <= selectedLocation)
+                        if (affectedRow <= selectedRow)
                         {
                             // Each log row is added once even when several selected changes match
                             // it, so it is marked only once.
