@@ -9,19 +9,19 @@ namespace ExcelAddIn_Visio
         public static void copyWorksheetContents(Excel.Worksheet sourceWksht, Excel.Worksheet destWksht)
         {
             //save status quo row and column's according to values
-            long lastRow = getLastRow(sourceWksht, 3, 5);
+            long lastRow = getLastRow(sourceWksht, Constants.HISTORY_START_ROW, Constants.HISTORY_COL_TOCHECK);
             // Column E has data only below row 2, so a result of 2 or less means there is nothing
             // to copy.
-            if (lastRow > 2)
+            if (lastRow > Constants.HISTORY_HEADING_ROW)
             {
-                long lastCol = getLastColumn(sourceWksht, 1, 2);
+                long lastCol = getLastColumn(sourceWksht, 1, Constants.HISTORY_HEADING_ROW);
                 // The new block goes one row below the last filled cell in column E of the history
                 // sheet.
-                long nextRow = getLastRow(destWksht, 3, 5) + 1;
-                Excel.Range cell = sourceWksht.Cells[3, 1];
+                long nextRow = getLastRow(destWksht, Constants.HISTORY_START_ROW, Constants.HISTORY_COL_TOCHECK) + 1;
+                Excel.Range cell = sourceWksht.Cells[Constants.HISTORY_START_ROW, 1];
                 // Columns A through G (1-7) are copied with all formatting; the block starts at
                 // row 3, so rows 1-2 are never copied.
-                Excel.Range lastCell = sourceWksht.Cells[lastRow, 7];
+                Excel.Range lastCell = sourceWksht.Cells[lastRow, Constants.HISTORY_COL_TIMESTAMP];
                 Excel.Range range = sourceWksht.get_Range(cell, lastCell);
 
                 range.Copy();
@@ -29,13 +29,13 @@ namespace ExcelAddIn_Visio
                 paste_cell.PasteSpecial(Excel.XlPasteType.xlPasteAll, Excel.XlPasteSpecialOperation.xlPasteSpecialOperationNone, System.Type.Missing, System.Type.Missing);
 
                 //save formulas of workbook (non-visible columns w/ formulas)
-                cell = sourceWksht.Cells[3, 8];
+                cell = sourceWksht.Cells[Constants.HISTORY_START_ROW, Constants.HISTORY_COL_USER];
                 lastCell = sourceWksht.Cells[lastRow, lastCol];
                 range = sourceWksht.get_Range(cell, lastCell);
 
                 // Columns from H (8) to the last used column in row 2 carry formulas; only the
                 // formula text is written, not values or formats.
-                paste_cell = destWksht.Cells[nextRow, 8] as Excel.Range;
+                paste_cell = destWksht.Cells[nextRow, Constants.HISTORY_COL_USER];
                 // The destination is resized to the source's shape so the Formula array assignment
                 // fills cell for cell, e.g. rows 3-10 by H-K gives 8 x 4.
                 paste_cell = paste_cell.get_Resize(range.Rows.Count, range.Columns.Count);
@@ -66,7 +66,7 @@ namespace ExcelAddIn_Visio
         }
 
         /*****************************************************
-         * Determine if a visfio worksheet exists
+         * Determine if a viz worksheet exists
          *****************************************************/
 
         public static bool existsVizWorksheet(string worksheetName, Excel.Workbook workBook)
