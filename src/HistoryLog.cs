@@ -183,8 +183,8 @@ namespace ExcelAddIn_Visio
                 myEventString.AppendLine("");
 
                 ChangeEntry changeEntry;
-                String colStart;
-                String colEnd;
+                String curVal;
+                String oldVal;
                 String [] tmp ;
 
 
@@ -200,48 +200,48 @@ namespace ExcelAddIn_Visio
                 {
                     // Every structural event stores "1" and "-1" in the two value slots of
                     // ChangeEntry, not real cell values.
-                    colStart = "1";
-                    colEnd = "-1";
+                    curVal = "1";
+                    oldVal = "-1";
 
                     changeEntry = new ChangeEntry(evt, wkbk, wksht, 
                                          range.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing), 
                                          DateTime.Now,
-                                         colStart, colEnd);
+                                         curVal, oldVal);
                     changeEntry.setUserName(user.Name);
                     changeList.Add(changeEntry);
                 }//end rows insert
                 else if (evt.Equals("SheetColumnsInsert"))
                 {
-                    colStart = "1";
-                    colEnd = "-1";
+                    curVal = "1";
+                    oldVal = "-1";
 
                     changeEntry = new ChangeEntry(evt, wkbk, wksht, 
                                          range.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing), 
                                          DateTime.Now,
-                                         colStart, colEnd);
+                                         curVal, oldVal);
                     changeEntry.setUserName(user.Name);
                     changeList.Add(changeEntry);
                 }//end columns insert
                 else if (evt.Equals("SheetColumnsDelete")){
-                    colStart = "1";
-                    colEnd = "-1";
+                    curVal = "1";
+                    oldVal = "-1";
 
                     changeEntry = new ChangeEntry(evt, wkbk, wksht, 
                                          range.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing), 
                                          DateTime.Now,
-                                         colStart, colEnd);
+                                         curVal, oldVal);
                     changeEntry.setUserName(user.Name);
                     changeList.Add(changeEntry);
                 }//columns deleted
                 else if (evt.Equals("SheetRowsDelete"))
                 {
-                    colStart = "1";
-                    colEnd = "-1";
+                    curVal = "1";
+                    oldVal = "-1";
 
                     changeEntry = new ChangeEntry(evt, wkbk, wksht,
                                          range.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1, Type.Missing, Type.Missing),
                                          DateTime.Now,
-                                         colStart, colEnd);
+                                         curVal, oldVal);
                     changeEntry.setUserName(user.Name);
                     changeList.Add(changeEntry);
 
@@ -258,7 +258,7 @@ namespace ExcelAddIn_Visio
                                                                           Excel.XlReferenceStyle.xlA1,
                                                                           Type.Missing,
                                                                           Type.Missing), 
-                                                          DateTime.Now, colStart, cel.Formula);
+                                                          DateTime.Now, curVal, cel.Formula);
                             changeEntry.setUserName(user.Name);
                             changeList.Add(changeEntry);
 
@@ -267,8 +267,8 @@ namespace ExcelAddIn_Visio
                 }//end rows deleted
                 else if (evt.Equals("Copy") || evt.Equals("Cut") || evt.Equals("Paste"))
                 {
-                        colEnd = "";
-                        colStart = "";
+                        oldVal = "";
+                        curVal = "";
                         // Splitting on '$' and dropping the empty pieces removes the
                         // absolute-reference markers before the pieces are joined back into one
                         // address.
@@ -278,7 +278,7 @@ namespace ExcelAddIn_Visio
                         changeEntry = new ChangeEntry(evt, wkbk, wksht, 
                                                       rangeString, 
                                                       DateTime.Now,
-                                                      colStart, colEnd);
+                                                      curVal, oldVal);
                         changeEntry.setUserName(user.Name);
                         changeList.Add(changeEntry);
 
@@ -424,11 +424,11 @@ namespace ExcelAddIn_Visio
                     if (!IsNum)
                     {
                         string wName = worksheet.Name;
-                        string myWkbk = fileName + "!" + wName;
+                        string key = fileName + "!" + wName;
                         // If no heading row was stored for this workbook and sheet, the unboxing
                         // throws, the catch absorbs it, and the name stays a single space.
-                        int myInt = (int)hashHeading[myWkbk];
-                        string cellNum = col + myInt;
+                        int headingRow = (int)hashHeading[key];
+                        string cellNum = col + headingRow;
                         Microsoft.Office.Interop.Excel.Range cellForName = worksheet.get_Range(cellNum, cellNum);
                         if (cellForName != null)
                         {
@@ -626,7 +626,7 @@ namespace ExcelAddIn_Visio
         /// </summary>
         private Boolean writeHistoryLog(Microsoft.Office.Interop.Excel.Worksheet histSheet)
         {
-            int rowNum = 3;
+            int rowNum = (int)Constants.HISTORY_START_ROW;
             String curPos = "";
             String fName = "";
 
@@ -757,7 +757,7 @@ namespace ExcelAddIn_Visio
             Excel.Range detRange = null;
             Excel.Range cellRange = null;
 
-            int rowNum = 3;
+            int rowNum = (int)Constants.HISTORY_START_ROW;
             
             String task = " ";
             String evt = " ";
@@ -821,7 +821,7 @@ namespace ExcelAddIn_Visio
             Excel.Range aRange = null;
             Excel.Range detRange = null;
             Excel.Range wRange = null;
-            int rowNum = 3;
+            int rowNum = (int)Constants.HISTORY_START_ROW;
             
             int curNum = 0;
             String aValue =" ";
