@@ -180,7 +180,6 @@ namespace ExcelAddIn_Visio
             else
                 myPreviousValue = "";
           
-            String bookName = applicationObject.ActiveWorkbook.Name;
             myPreviousFile = applicationObject.ActiveWorkbook;
             myPreviousSheet = applicationObject.ActiveSheet;
 

@@ -16,9 +16,6 @@ namespace ExcelAddIn_Visio
             string dbgStatus = "";
             try
             {
-                Object missingValue = Type.Missing;
-                String chartWkshtStr = chartWksht.Name;
-                Excel.Workbook objWkbk = appObject.ActiveWorkbook;
                 dbgStatus = "inside custom chart\n";
 
                 //this code adds a chart to the chart sheet and gives it values from the data range
@@ -28,7 +25,7 @@ namespace ExcelAddIn_Visio
                 Excel.Chart chart = chartObject.Chart;
 
                 chart.ChartType = Excel.XlChartType.xlBarStacked;
-                chart.SetSourceData(dataRange, missingValue);
+                chart.SetSourceData(dataRange, Type.Missing);
 
                 chart.ChartStyle = 27;
                 chart.ClearToMatchStyle();
@@ -73,8 +70,6 @@ namespace ExcelAddIn_Visio
             string dbgStatus = "";
             try
             {
-                Object missingValue = Type.Missing;
-                String chartWkshtStr = chartWksht.Name;
                 dbgStatus += "inside create pie chart\n";
 
                 //this code adds a pie chart to the chart sheet
@@ -94,7 +89,7 @@ namespace ExcelAddIn_Visio
                 Excel.Range dataRange = chartWksht.get_Range(start, end);
                 dbgStatus += "created range\n";
 
-                chart.SetSourceData(dataRange, missingValue);
+                chart.SetSourceData(dataRange, Type.Missing);
                 dbgStatus += "set data source\n";
 
                 return dbgStatus;

@@ -63,8 +63,7 @@ namespace ExcelAddIn_Visio
         /// </summary>
         public TimeSpan getDuration()
         {
-            TimeSpan diffTime = endingTime - beginningTime;
-            return diffTime;
+            return endingTime - beginningTime;
         }
     }
 }
