@@ -42,14 +42,13 @@ namespace ExcelAddIn_Visio
                               orderby x.DisplayOrder
                               select x;
 
-            List<Box> parentBoxes2 = parentBoxes.ToList();
+            List<Box> parentBoxList = parentBoxes.ToList();
 
             // Page width is split evenly across the top-level boxes, plus one unit. For example, a
             // width of 8.5 with 2 top-level boxes gives 8.5 / 2 + 1 = 5.25.
-            double xPosition = (visioPage.PageSheet.CellsU["PageWidth"].ResultIU / (parentBoxes2.Count)) +1;
+            double xPosition = (visioPage.PageSheet.CellsU["PageWidth"].ResultIU / (parentBoxList.Count)) +1;
 
             Console.WriteLine("xPosition");
-            string xPosition2 = xPosition.ToString();
 
             // DrawRectangle takes two opposite corners (x1, y1, x2, y2) in page units, so this box
             // spans x 3 to 6 and y 9 to 10.
@@ -98,10 +97,10 @@ namespace ExcelAddIn_Visio
                 // given xPosition and each later sibling a further 1.5.
                 xPosition += 1.5;
                 //Get the shape template
-                Master Master1 = doc.Masters[box.Type.ToString()];
+                Master master = doc.Masters[box.Type.ToString()];
 
                 //Write the shape on coordinate  (xPosition, height - LevelOfTheHirarchy)
-                Shape Shape1 = page.Drop(Master1, xPosition, visioYCoordinate - (box.LevelNumber));
+                page.Drop(master, xPosition, visioYCoordinate - (box.LevelNumber));
             }
         }
 
@@ -159,8 +158,8 @@ namespace ExcelAddIn_Visio
          (short)VisOpenSaveArgs.visOpenHidden);
             Master callout = doc.Masters["Bend callout"];
 
-            Document experience = visioApp.Documents.Add("");
-            Page pageTotal = experience.Pages.Add();
+            Document drawing = visioApp.Documents.Add("");
+            Page pageTotal = drawing.Pages.Add();
 
 
             Shape s1 = pageTotal.DrawRectangle(3, 10, 6, 9);
@@ -225,36 +224,36 @@ namespace ExcelAddIn_Visio
 
 
 
-                Shape S = visioPage.Drop(Start, 1, 5);
-                S.Text = "Start";
+                Shape startShape = visioPage.Drop(Start, 1, 5);
+                startShape.Text = "Start";
                 //AutoConnect
-                Shape S1 = visioPage.DropConnected(Act, S, VisAutoConnectDir.visAutoConnectDirRight, Link);
-                S1.Text = "Step 1";
-                Shape D = visioPage.DropConnected(Dec, S1, VisAutoConnectDir.visAutoConnectDirRight, Link);
-                D.Text = "Choice";
-                Shape S3 = visioPage.DropConnected(Act, D, VisAutoConnectDir.visAutoConnectDirRight, Link);
-                S3.Text = "Step 2";
+                Shape step1 = visioPage.DropConnected(Act, startShape, VisAutoConnectDir.visAutoConnectDirRight, Link);
+                step1.Text = "Step 1";
+                Shape choice = visioPage.DropConnected(Dec, step1, VisAutoConnectDir.visAutoConnectDirRight, Link);
+                choice.Text = "Choice";
+                Shape step2 = visioPage.DropConnected(Act, choice, VisAutoConnectDir.visAutoConnectDirRight, Link);
+                step2.Text = "Step 2";
                 // This drops a second shape off the same decision, so Choice ends up with two
                 // outgoing connectors: right to Step 2 and down to Step 3.
-                Shape S2 = visioPage.DropConnected(Act, D, VisAutoConnectDir.visAutoConnectDirDown, Link);
-                S2.Text = "Step 3";
+                Shape step3 = visioPage.DropConnected(Act, choice, VisAutoConnectDir.visAutoConnectDirDown, Link);
+                step3.Text = "Step 3";
                 // End is dropped with the Start/End master, so both terminals share one shape
                 // style.
-                Shape F = visioPage.DropConnected(Start, S3, VisAutoConnectDir.visAutoConnectDirRight, Link);
-                F.Text = "End";
+                Shape endShape = visioPage.DropConnected(Start, step2, VisAutoConnectDir.visAutoConnectDirRight, Link);
+                endShape.Text = "End";
 
                 // Direction none joins Step 3 to Step 2 with a connector without moving either
                 // shape.
-                S2.AutoConnect(S3, VisAutoConnectDir.visAutoConnectDirNone, Link);
-                // GluedShapes with the incoming 1D flag and D as the other shape returns the ids
-                // of connectors running from Choice into Step 2. Element 0 is the first such
+                step3.AutoConnect(step2, VisAutoConnectDir.visAutoConnectDirNone, Link);
+                // GluedShapes with the incoming 1D flag and Choice as the other shape returns the
+                // ids of connectors running from Choice into Step 2. Element 0 is the first such
                 // connector, and it is labelled as the yes branch.
-                int tt = (int)S3.GluedShapes(VisGluedShapesFlags.visGluedShapesIncoming1D, "", D).GetValue(0);
-                visioPage.Shapes.ItemFromID[tt].Text = "Yes";
+                int yesConnectorId = (int)step2.GluedShapes(VisGluedShapesFlags.visGluedShapesIncoming1D, "", choice).GetValue(0);
+                visioPage.Shapes.ItemFromID[yesConnectorId].Text = "Yes";
                 // This is the same lookup for Step 3, whose connector from Choice was dropped
                 // downward, so that connector becomes the no branch.
-                int glueShapes = (int)S2.GluedShapes(VisGluedShapesFlags.visGluedShapesIncoming1D, "", D).GetValue(0);
-                visioPage.Shapes.ItemFromID[glueShapes].Text = "No";
+                int noConnectorId = (int)step3.GluedShapes(VisGluedShapesFlags.visGluedShapesIncoming1D, "", choice).GetValue(0);
+                visioPage.Shapes.ItemFromID[noConnectorId].Text = "No";
 
                 // The stencil is closed only after all drops and connections that use its masters
                 // are done.
