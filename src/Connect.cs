@@ -286,9 +286,9 @@ namespace ExcelAddIn_Visio
         public void specifyHeading(String fileName,String worksheetName)
         {
             String str = "";
-            String altered_name = worksheetName.Trim();
-            String key = fileName + "!" + altered_name;
-            if (!cellTracker.historyLog.hashHeading.ContainsKey(key) && !altered_name.Contains("History Log"))
+            String trimmedName = worksheetName.Trim();
+            String key = fileName + "!" + trimmedName;
+            if (!cellTracker.historyLog.hashHeading.ContainsKey(key) && !trimmedName.Contains("History Log"))
             {
                 // The prompt repeats until the input is numeric. An empty result from Cancel or a
                 // blank entry stops recording and leaves no heading stored.
@@ -314,7 +314,7 @@ namespace ExcelAddIn_Visio
         public void updateHeadingRun(String fileName,String worksheetName)
         {
             String str = "";
-            String altered_name = worksheetName.Trim();
+            String trimmedName = worksheetName.Trim();
             // The key here uses the untrimmed sheet name, while specifyHeading uses the trimmed
             // one.
             String key = fileName + "!" + worksheetName;
@@ -323,7 +323,7 @@ namespace ExcelAddIn_Visio
             {
                 heading = (int) cellTracker.historyLog.hashHeading[key];
             }
-            if (!altered_name.Contains("History Log"))
+            if (!trimmedName.Contains("History Log"))
             {
                 while (!GeneralUtilities.IsNumeric(str))
                 {
