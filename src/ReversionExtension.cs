@@ -89,10 +89,10 @@ namespace ExcelAddIn_Visio
             // that holds this entry's "Y" mark for the chosen version, for example "K" + 5 gives
             // "K5".
             Excel.Range cell = null;
-            Excel.Range cell2 = null;
+            Excel.Range valueCell = null;
             Excel.Worksheet dataWkst = null;
             String location = null;
-            String location2 = null;
+            String valueLocation = null;
             String typeOfChange = null;
 
             bool isAnnotation = false;
@@ -159,12 +159,12 @@ namespace ExcelAddIn_Visio
                             {//check if it's in the middle of annotation, if not check if the item is highlighted (were the values changed in the current version). if neither of these conditions are true, then don't need to do anything
                                 location = "E" + row;
                                 cell = histSheet.Range[location, location];
-                                location2 = valueColumn + row;
-                                cell2 = histSheet.Range[location2, location2];
+                                valueLocation = valueColumn + row;
+                                valueCell = histSheet.Range[valueLocation, valueLocation];
                                 dataWkst = getDataWorksheet(histSheet, row);
                                 if (dataWkst != null)
                                 {
-                                    updateOther(dataWkst, cell.Formula.ToString(), typeOfChange, cell2.Formula.ToString(), undo);//simply make the necessary change to undo/redo the non-cell change
+                                    updateOther(dataWkst, cell.Formula.ToString(), typeOfChange, valueCell.Formula.ToString(), undo);//simply make the necessary change to undo/redo the non-cell change
                                 }
                                 // The counter moves once for each entry actually applied, never
                                 // for skipped rows, while hasUndo is false.
@@ -179,14 +179,14 @@ namespace ExcelAddIn_Visio
                             {//check if it's in the middle of annotation, if not check if the item is highlighted (were the values changed in the current version). if neither of these conditions are true, then don't need to do anything
                                 location = "E" + row;
                                 cell = histSheet.Range[location, location];
-                                location2 = valueColumn + row;
-                                cell2 = histSheet.Range[location2, location2];
+                                valueLocation = valueColumn + row;
+                                valueCell = histSheet.Range[valueLocation, valueLocation];
                                 dataWkst = getDataWorksheet(histSheet, row);
                                 if (dataWkst != null)
                                 {
                                     // Passing undo as the highlight flag makes reverted cells
                                     // yellow and clears the fill on reapplied cells.
-                                    updateData(dataWkst, cell.Formula.ToString(), cell2.Formula.ToString(), undo);//make the necessary cell entry to undo/redo, while also controlling the highlight
+                                    updateData(dataWkst, cell.Formula.ToString(), valueCell.Formula.ToString(), undo);//make the necessary cell entry to undo/redo, while also controlling the highlight
                                 }
                                 if (!hasUndo)
                                     setUndo(undo);//keep track of # redos just after a redo and before an undo action (or vice versa)

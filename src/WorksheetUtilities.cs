@@ -122,7 +122,7 @@ namespace ExcelAddIn_Visio
                 // Letters are read as uppercase A-Z (A is 65, so A gives 1); lowercase or other
                 // characters give wrong results.
                 char[] chars = currentVersion.ToCharArray();
-                int iterator = 26;
+                int placeValue = 26;
                 for (int i = chars.Length - 1; i >= 0; i--)
                 {
                     if (i == chars.Length - 1)
@@ -133,8 +133,8 @@ namespace ExcelAddIn_Visio
                     }
                     else
                     {
-                        ret_val = ret_val + (iterator * (chars[i] - 64));
-                        iterator = iterator * 26;
+                        ret_val = ret_val + (placeValue * (chars[i] - 64));
+                        placeValue = placeValue * 26;
                     }
                 }
             }
